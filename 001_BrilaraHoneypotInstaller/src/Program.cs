@@ -472,10 +472,9 @@ internal class Program {
         while (true) {
             string? Answer = Console.ReadLine();
 
-            // A null answer is treated as illegal, and the prompt keeps asking.
+            // Ended input (a null answer) counts as no, so the prompt never loops on it.
             if (Answer is null) {
-                Console.WriteLine("Illegal answer.");
-                continue;
+                return false;
             }
 
             // Si respondió y.

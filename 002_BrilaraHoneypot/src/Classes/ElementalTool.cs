@@ -55,49 +55,79 @@ public static class ElementalTool
         }
     }
 
-    private static bool IsElevated
+    public static bool IsElevated
     {
-        set
+        get
+        {
+            return isElevated;
+        }
+
+        private set
         {
             isElevated = value;
         }
     }
 
-    private static string FolderLanguages
+    public static string FolderLanguages
     {
-        set
+        get
+        {
+            return folderLanguages;
+        }
+
+        private set
         {
             folderLanguages = value;
         }
     }
 
-    private static string FolderPlugins
+    public static string FolderPlugins
     {
-        set
+        get
+        {
+            return folderPlugins;
+        }
+
+        private set
         {
             folderPlugins = value;
         }
     }
 
-    private static string FolderLogs
+    public static string FolderLogs
     {
-        set
+        get
+        {
+            return folderLogs;
+        }
+
+        private set
         {
             folderLogs = value;
         }
     }
 
-    private static string FolderSettings
+    public static string FolderSettings
     {
-        set
+        get
+        {
+            return folderSettings;
+        }
+
+        private set
         {
             folderSettings = value;
         }
     }
 
-    private static string FolderLocalData
+    public static string FolderLocalData
     {
-        set
+        get
+        {
+            return folderLocalData;
+        }
+
+        private set
         {
             folderLocalData = value;
         }
@@ -111,9 +141,14 @@ public static class ElementalTool
         }
     }
 
-    private static string FolderFlags
+    public static string FolderFlags
     {
-        set
+        get
+        {
+            return folderFlags;
+        }
+
+        private set
         {
             folderFlags = value;
         }
@@ -133,6 +168,11 @@ public static class ElementalTool
     ///     Gets the temporary folder.
     /// </summary>
     public static string FolderTemporary { get; private set; } = string.Empty;
+
+    /// <summary>
+    ///     Gets the IPC flags file, which the daemon writes at every start and the client reads.
+    /// </summary>
+    public static string FileNameStaticFlags => Path.Combine(folderFlags, "ipc.flags");
 
     /// <summary>
     /// Runs once on first use of the class; every path below depends on RunningOS being set first.
@@ -213,6 +253,27 @@ public static class ElementalTool
 
         FolderHelp = Path.Combine(FolderApplication, PathIdiosyncrasy("docs"));
     }
+
+    /// <summary>
+    ///     Creates the program's missing folders: the local data folder, and for the daemon also the
+    ///     settings, logs, plugins and flags folders.
+    /// </summary>
+    public static void EnsurePaths(bool daemon)
+    {
+        _ = Directory.CreateDirectory(folderLocalData);
+        if (daemon)
+        {
+            _ = Directory.CreateDirectory(folderSettings);
+            _ = Directory.CreateDirectory(folderLogs);
+            _ = Directory.CreateDirectory(folderPlugins);
+            _ = Directory.CreateDirectory(folderFlags);
+        }
+    }
+
+    /// <summary>
+    ///     Gets the file of the named language in the languages folder.
+    /// </summary>
+    public static string GetLanguageFilePath(string name) => Path.Combine(folderLanguages, name);
 
     /// <summary>
     /// Outside Windows, lower-cases and hyphenates a folder name, so "Brilara Honeypot" becomes
