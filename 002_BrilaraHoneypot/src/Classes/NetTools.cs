@@ -104,5 +104,5 @@ public static class NetTools
     /// <summary>
     ///     Tells whether the text is a network in CIDR notation.
     /// </summary>
-    public static bool IsValidRange(string text) => text.Contains('/', StringComparison.Ordinal) && IPNetwork.TryParse(text, out _);
+    public static bool IsValidRange(string text) => IPNetwork.TryParse(text, out _);
 }

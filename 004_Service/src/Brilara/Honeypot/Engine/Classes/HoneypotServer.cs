@@ -146,8 +146,12 @@ public sealed class HoneypotServer(IConfiguration configuration)
                 while (await NetTools.ReadExactlyAsync(stream, sizeBuffer, CancellationToken.None).ConfigureAwait(false))
                 {
                     int size = BinaryPrimitives.ReadInt32BigEndian(sizeBuffer);
-                    byte[] payload = new byte[size is > 0 and <= MaxMessageSize ? size : 0];
-                    if (payload.Length == 0 || !await NetTools.ReadExactlyAsync(stream, payload, CancellationToken.None).ConfigureAwait(false))
+                    if (size <= 0 || size > MaxMessageSize)
+                    {
+                        return;
+                    }
+                    byte[] payload = new byte[size];
+                    if (!await NetTools.ReadExactlyAsync(stream, payload, CancellationToken.None).ConfigureAwait(false))
                     {
                         return;
                     }
