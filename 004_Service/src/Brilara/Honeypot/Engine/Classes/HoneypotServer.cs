@@ -239,18 +239,12 @@ public sealed class HoneypotServer(IConfiguration configuration)
                     return ("ABOUTTORESTART", null, true);
                 case "GETPLUGINSINFO":
                     return ("PLUGINSINFO", string.Join(EntrySeparator, PluginIds()), false);
+                case "GETPLUGINSETTING" or "SETPLUGINSETTINGS" when !PluginIds().Contains(parameter1):
+                    return ("ERROR", $"Unknown plugin: {parameter1}", false);
                 case "GETPLUGINSETTING":
-                    if (!PluginIds().Contains(parameter1))
-                    {
-                        return ("ERROR", $"Unknown plugin: {parameter1}", false);
-                    }
                     string pluginSettings = PluginSettingsFile(parameter1!);
                     return ("PLUGINSETTINGS", File.Exists(pluginSettings) ? File.ReadAllText(pluginSettings) : string.Empty, false);
                 case "SETPLUGINSETTINGS":
-                    if (!PluginIds().Contains(parameter1))
-                    {
-                        return ("ERROR", $"Unknown plugin: {parameter1}", false);
-                    }
                     File.WriteAllText(PluginSettingsFile(parameter1!), parameter2 ?? string.Empty);
                     return ("OK", "The plugin settings have been saved.", false);
                 case "ENUMERATELOGS":
