@@ -183,7 +183,7 @@ internal class Program {
                 ProcessInfo.CreateNoWindow = true;
             }
 
-            Process? P = Process.Start(ProcessInfo);
+            using Process? P = Process.Start(ProcessInfo);
             if (P is null) {
                 Console.WriteLine("Error: The service manager couldn't be started.");
                 errors = true;
@@ -215,7 +215,7 @@ internal class Program {
     /// </summary>
     private static void CreateServiceLinux() {
         try {
-            Process? P = Process.Start(new ProcessStartInfo {
+            using Process? P = Process.Start(new ProcessStartInfo {
                 FileName = "systemctl",
                 Arguments = string.Format(CultureInfo.InvariantCulture, "enable {0}", Path.ChangeExtension("brilara-honeypot", ".service")),
                 RedirectStandardOutput = true,
@@ -293,7 +293,7 @@ internal class Program {
 
             // Makes systemd reread the unit file just written. Without this, enable and start
             // would use a stale or missing definition.
-            Process? P = Process.Start(new ProcessStartInfo {
+            using Process? P = Process.Start(new ProcessStartInfo {
                 FileName = "systemctl",
                 Arguments = "daemon-reload",
                 RedirectStandardOutput = true,
@@ -331,7 +331,7 @@ internal class Program {
         // path. The path is quoted because Program Files contains a space.
         ProcessStartInfo ProcessInfo = new ProcessStartInfo {
             FileName = "sc.exe",
-            Arguments = string.Format(CultureInfo.InvariantCulture, "create {0} start=auto binpath=\"{1}\" displayname=\"{2}\"", "BrilaraHoneypot", Path.Combine(installationDirectory, Path.ChangeExtension("honeypot-daemon", ".exe")), "Brilara Honeypot"),
+            Arguments = string.Format(CultureInfo.InvariantCulture, "create {0} start= auto binpath= \"{1}\" displayname= \"{2}\"", "BrilaraHoneypot", Path.Combine(installationDirectory, Path.ChangeExtension("honeypot-daemon", ".exe")), "Brilara Honeypot"),
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -459,6 +459,9 @@ internal class Program {
 
         try {
             using Process? P = Process.Start(ProcessInfo);
+            // The redirected output is read and dropped, so a full pipe never blocks the uninstaller.
+            P?.BeginOutputReadLine();
+            P?.BeginErrorReadLine();
             P?.WaitForExit();
         }
         catch (Exception ex) {

@@ -723,7 +723,7 @@ public class ClientWorker : IDisposable
             Console.WriteLine(translator.FormatString(605, ["1.0.00"]));
             Console.WriteLine(translator.FormatString(606, [updateInfo.Version]));
             // Date drops the time of day before the value is formatted.
-            Console.WriteLine(translator.FormatString(607, [updateInfo.PublishingDate.Date.ToString("g", CultureInfo.CurrentCulture)]));
+            Console.WriteLine(translator.FormatString(607, [updateInfo.PublishingDate.Date.ToString("d", CultureInfo.CurrentCulture)]));
             if (!string.IsNullOrWhiteSpace(updateInfo.Details))
             {
                 Console.WriteLine(translator[608]);

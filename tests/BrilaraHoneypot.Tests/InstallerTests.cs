@@ -24,6 +24,10 @@ public sealed class InstallFixture : IDisposable
         Stubs = Path.Combine(repository, "stubs");
         string installer = Directory.CreateTempSubdirectory("honeypot-installer").FullName;
         Assert.Equal(0, Run("dotnet", ["publish", Path.Combine(repository, "001_BrilaraHoneypotInstaller"), "-o", installer]).ExitCode);
+        // An old uninstaller that writes more than a pipe holds; the installer runs it first.
+        Directory.CreateDirectory(Folder);
+        File.WriteAllText(Path.Combine(Folder, "uninstall"), "#!/bin/sh\nhead -c 1000000 /dev/zero\n");
+        File.SetUnixFileMode(Path.Combine(Folder, "uninstall"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         (ExitCode, Output) = Run(Path.Combine(installer, "BrilaraHoneypotInstaller"), [], "y\n\n");
         UnitText = File.Exists(Unit) ? File.ReadAllText(Unit) : string.Empty;
         string flagsFile = Path.Combine(Folder, "flags", "ipc.flags");
@@ -55,9 +59,13 @@ public sealed class InstallFixture : IDisposable
         using Process process = Process.Start(start)!;
         process.StandardInput.Write(input);
         process.StandardInput.Close();
-        string output = process.StandardOutput.ReadToEnd();
-        process.WaitForExit();
-        return (process.ExitCode, output);
+        Task<string> output = process.StandardOutput.ReadToEndAsync();
+        if (!process.WaitForExit(TimeSpan.FromMinutes(3)))
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+        return (process.ExitCode, output.Result);
     }
 
     public void Dispose()
