@@ -141,14 +141,9 @@ public static class ElementalTool
         }
     }
 
-    public static string FolderFlags
+    private static string FolderFlags
     {
-        get
-        {
-            return folderFlags;
-        }
-
-        private set
+        set
         {
             folderFlags = value;
         }
