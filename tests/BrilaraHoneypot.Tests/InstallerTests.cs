@@ -23,7 +23,7 @@ public sealed class InstallFixture : IDisposable
         }
         Stubs = Path.Combine(repository, "stubs");
         string installer = Directory.CreateTempSubdirectory("honeypot-installer").FullName;
-        Assert.Equal(0, Run("dotnet", ["publish", Path.Combine(repository, "001_BrilaraHoneypotInstaller"), "-o", installer]).ExitCode);
+        Assert.Equal(0, Run("dotnet", ["publish", Path.Combine(repository, "BrilaraHoneypotInstaller"), "-o", installer]).ExitCode);
         // An old uninstaller that writes more than a pipe holds; the installer runs it first.
         Directory.CreateDirectory(Folder);
         File.WriteAllText(Path.Combine(Folder, "uninstall"), "#!/bin/sh\nhead -c 1000000 /dev/zero\n");
