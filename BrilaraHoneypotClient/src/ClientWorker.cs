@@ -50,7 +50,7 @@ public class ClientWorker : IDisposable
         // still dispatches them when typed.
         for (int i = availableCommands.Count - 1; i >= 0; i--)
         {
-            if (availableCommands[i].StartsWith("__", StringComparison.OrdinalIgnoreCase))
+            if (availableCommands[i].StartsWith(ClientConstants.InternalCommandFlag, StringComparison.OrdinalIgnoreCase))
             {
                 availableCommands.RemoveAt(i);
             }
@@ -69,7 +69,7 @@ public class ClientWorker : IDisposable
     /// </summary>
     private string ReadLineWithPrompt()
     {
-        Console.Write("# ");
+        Console.Write(ClientConstants.Prompt);
         var buffer = new StringBuilder();
 
         while (true)
@@ -82,12 +82,12 @@ public class ClientWorker : IDisposable
                 Console.WriteLine();
                 // Trims the history below 25 before adding the new line, so at most 25 lines are
                 // kept and the oldest are dropped first.
-                if(commandBuffer.Count >= 25)
+                if(commandBuffer.Count >= ClientConstants.CommandBufferSize)
                 {
                     do
                     {
                         commandBuffer.RemoveAt(0);
-                    } while (commandBuffer.Count >= 25);
+                    } while (commandBuffer.Count >= ClientConstants.CommandBufferSize);
                 }
                 commandBuffer.Add(buffer.ToString());
                 // Setting the index to 0 makes the next UpArrow step to -1 and wrap to Count - 1,
@@ -103,7 +103,7 @@ public class ClientWorker : IDisposable
                     buffer.Remove(buffer.Length - 1, 1);
                     // Backspace, space, backspace moves the cursor left, blanks that cell and
                     // leaves the cursor on it.
-                    Console.Write("\b \b");
+                    Console.Write(ClientConstants.BackKeyTwice);
                 }
             }
             else
@@ -124,7 +124,7 @@ public class ClientWorker : IDisposable
                     buffer.Append(commandBuffer[bufferIndex]);
                     for (int j = 0; j < clearCount; j++)
                     {
-                        Console.Write("\b \b");
+                        Console.Write(ClientConstants.BackKeyTwice);
                     }
                     Console.Write(commandBuffer[bufferIndex]);
                 }
@@ -140,7 +140,7 @@ public class ClientWorker : IDisposable
                     buffer.Append(commandBuffer[bufferIndex]);
                     for (int j = 0; j < clearCount; j++)
                     {
-                        Console.Write("\b \b");
+                        Console.Write(ClientConstants.BackKeyTwice);
                     }
                     Console.Write(commandBuffer[bufferIndex]);
                 }
@@ -176,7 +176,7 @@ public class ClientWorker : IDisposable
                             buffer.Append(matches[0]);
                             for (int j = 0; j < clearCount; j++)
                             {
-                                Console.Write("\b \b");
+                                Console.Write(ClientConstants.BackKeyTwice);
                             }
                             Console.Write(matches[0]);
                         }
@@ -255,7 +255,7 @@ public class ClientWorker : IDisposable
         try
         {
             //Login
-            if (!await ExecuteCommand(["___hello___"], stream, token).ConfigureAwait(false))
+            if (!await ExecuteCommand([CommandList.CmdHello], stream, token).ConfigureAwait(false))
             {
                 Console.WriteLine(translator[518]);
                 return;
@@ -316,58 +316,58 @@ public class ClientWorker : IDisposable
     {
         switch (command[0])
         {
-            case "quit":
-            case "exit":
+            case CommandList.CmdQuit:
+            case CommandList.CmdExit:
                 return false;
-            case "clear":
+            case CommandList.CmdClearScreen:
                 Console.Clear();
                 break;
-            case "list-plugins":
+            case CommandList.CmdShowPlugins:
                 await ShowPluginsAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "help":
+            case CommandList.CmdHelp:
                 ShowHelpFile();
                 break;
-            case "restart-server":
+            case CommandList.CmdRestartServer:
                 if (await RestartServerAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "list-logs":
+            case CommandList.CmdShowLogInfo:
                 await ShowLogInfoAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "delete-old-logs":
+            case CommandList.CmdDeleteOldLogs:
                 await DeleteOldLogsAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "delete-current-log":
+            case CommandList.CmdDeleteCurrentLog:
                 await DeleteCurrentLogAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "show-log-tail":
+            case CommandList.CmdShowLogTail:
                 await ShowLogTailAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "version":
+            case CommandList.CmdShowVersion:
                 ShowVersion();
                 break;
-            case "check-for-updates":
+            case CommandList.CmdCheckForUpdates:
                 await CheckForUpdatesAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "list-server-directories":
+            case CommandList.CmdShowServerDirectories:
                 await ShowServerDirectoriesAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "list-client-directories":
+            case CommandList.CmdShowClientDirectories:
                 ShowClientDirectories();
                 break;
-            case "clear-list":
+            case CommandList.CmdClearList:
                 if (await ClearCurrentListAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "get-list":
+            case CommandList.CmdShowList:
                 await ShowListAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "edit-honeypot":
+            case CommandList.CmdEditHoneypot:
                 if (command.Length <= 1)
                 {
                     Console.WriteLine(translator[579]);
@@ -392,46 +392,46 @@ public class ClientWorker : IDisposable
                     return false;
                 }
                 break;
-            case "add-honeypot":
+            case CommandList.CmdAddHoneypot:
                 if (await AddHoneypotAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "get-settings":
+            case CommandList.CmdShowSettings:
                 await ShowSettingsAsync(stream, true, token).ConfigureAwait(false);
                 break;
-            case "set-ipc-port":
+            case CommandList.CmdEditSettingsIpcPort:
                 if (await EditSettingsIpcPortAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "add-exclusion":
+            case CommandList.CmdAddToGlobalExclusions:
                 if (await AddToGlobalExclusionsAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "clear-exclusions":
+            case CommandList.CmdClearGlobalExclusions:
                 if (await ClearGlobalExclusionsAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "delete-exclusion":
+            case CommandList.CmdDeleteGlobalExclusions:
                 if (await DeleteGlobalExclusionsAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "reset-settings":
+            case CommandList.CmdSetDefaultSettings:
                 if (await SetDefaultSettingsAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
-            case "get-plugin-settings":
+            case CommandList.CmdGetPluginSettings:
                 if (command.Length <= 1)
                 {
                     Console.WriteLine(translator[600]);
@@ -440,7 +440,7 @@ public class ClientWorker : IDisposable
                 }
                 await GetPluginSettingsAsync(stream, command[1], token).ConfigureAwait(false);
                 break;
-            case "set-plugin-settings":
+            case CommandList.CmdSetPluginSettings:
                 if (command.Length <= 1)
                 {
                     Console.WriteLine(translator[600]);
@@ -452,17 +452,17 @@ public class ClientWorker : IDisposable
                     return false;
                 }
                 break;
-            case "set-language":
+            case CommandList.CmdEditSettingsLanguage:
                 await EditSettingsLanguageAsync(stream, token).ConfigureAwait(false);
                 break;
-            case "set-list":
+            case CommandList.CmdSetCurrentList:
                 if (await SetActiveListAsync(stream, token).ConfigureAwait(false))
                 {
                     return false;
                 }
                 break;
             //Login message
-            case "___hello___":
+            case CommandList.CmdHello:
                 // Only the login returns the helper's result directly. An OK reply keeps the
                 // session going.
                 return await Login(stream, token).ConfigureAwait(false);
