@@ -923,7 +923,7 @@ public class ClientWorker : IDisposable
                         }
                         try
                         {
-                            IPAddress ipAddress = IPAddress.Parse(input);
+                            _ = IPAddress.Parse(input);
                             newHoney.Address = input;
                             break;
                         }
@@ -1010,13 +1010,13 @@ public class ClientWorker : IDisposable
                         // An exclusion may be a single address or a network that
                         // IPNetwork.TryParse accepts. "." ends the list, and leaving it empty is
                         // allowed.
-                        if (IPAddress.TryParse(input, out IPAddress? ipAddress))
+                        if (IPAddress.TryParse(input, out _))
                         {
                             newHoney.Exceptions.Add(input);
                             Console.WriteLine(translator[566]);
                             continue;
                         }
-                        if (IPNetwork.TryParse(input, out var _))
+                        if (IPNetwork.TryParse(input, out _))
                         {
                             newHoney.Exceptions.Add(input);
                             Console.WriteLine(translator[566]);
@@ -1177,7 +1177,7 @@ public class ClientWorker : IDisposable
                         }
                         try
                         {
-                            IPAddress ipAddress = IPAddress.Parse(input);
+                            _ = IPAddress.Parse(input);
                             honey.Address = input;
                             break;
                         }
@@ -1246,13 +1246,13 @@ public class ClientWorker : IDisposable
                         {
                             break;
                         }
-                        if (IPAddress.TryParse(input, out IPAddress? ipAddress))
+                        if (IPAddress.TryParse(input, out _))
                         {
                             honey.Exceptions.Add(input);
                             Console.WriteLine(translator[566]);
                             continue;
                         }
-                        if (IPNetwork.TryParse(input, out var _))
+                        if (IPNetwork.TryParse(input, out _))
                         {
                             honey.Exceptions.Add(input);
                             Console.WriteLine(translator[566]);
@@ -1319,7 +1319,7 @@ public class ClientWorker : IDisposable
     private async Task GetPluginSettingsAsync(NetworkStream stream, string pluginId, CancellationToken token)
     {
         // A reply other than PLUGINSETTINGS has its data part printed as-is.
-        string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "GETPLUGINSETTING", pluginId, null, token).ConfigureAwait(false), out string? data, out string? error);
+        string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "GETPLUGINSETTING", pluginId, null, token).ConfigureAwait(false), out string? data, out _);
         Console.WriteLine();
         if (response == "PLUGINSETTINGS")
         {
@@ -1369,14 +1369,14 @@ public class ClientWorker : IDisposable
         }
         // Lines are joined with this machine's newline. If no restart follows, the reply's data
         // part is printed as the service's message.
-        string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "SETPLUGINSETTINGS", pluginId, string.Join(Environment.NewLine, data), token).ConfigureAwait(false), out string? command, out _);
+        string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "SETPLUGINSETTINGS", pluginId, string.Join(Environment.NewLine, data), token).ConfigureAwait(false), out string? resultData, out _);
         if (response == "ABOUTTORESTART")
         {
             Console.WriteLine(translator[526]);
             Console.ReadLine();
             return true;
         }
-        Console.WriteLine(translator.FormatString(603, [command]));
+        Console.WriteLine(translator.FormatString(603, [resultData]));
         Console.WriteLine();
         return false;
     }
@@ -1568,15 +1568,14 @@ public class ClientWorker : IDisposable
                 }
                 else
                 {
-                    int count = 0;
                     for (int i = 0; i < honeyPots.HiveSnapshot.Length; i++)
                     {
                         Console.WriteLine();
-                        Console.WriteLine(translator.FormatString(544, [count.ToString(CultureInfo.CurrentCulture)]));
+                        Console.WriteLine(translator.FormatString(544, [i.ToString(CultureInfo.CurrentCulture)]));
                         Honey? honey = honeyPots.HiveSnapshot[i];
                         if (honey is not null)
                         {
-                            Console.WriteLine(translator.FormatString(546, [honey.Address.ToString()]));
+                            Console.WriteLine(translator.FormatString(546, [honey.Address]));
                             Console.WriteLine(translator.FormatString(547, [honey.Port.ToString(CultureInfo.CurrentCulture)]));
                             Console.WriteLine(translator.FormatString(548, [honey.ParallelExecution.ToString(CultureInfo.CurrentCulture)]));
                             Console.WriteLine(translator.FormatString(549, [honey.Enabled.ToString(CultureInfo.CurrentCulture)]));
@@ -1587,11 +1586,9 @@ public class ClientWorker : IDisposable
                             }
                             else
                             {
-                                int pluginCount = 0;
                                 for (int j = 0; j < honey.Plugins.Count; j++)
                                 {
-                                    Console.WriteLine(translator.FormatString(552, [pluginCount.ToString(CultureInfo.CurrentCulture), honey.Plugins[j]]));
-                                    pluginCount++;
+                                    Console.WriteLine(translator.FormatString(552, [j.ToString(CultureInfo.CurrentCulture), honey.Plugins[j]]));
                                 }
                             }
                             Console.WriteLine(translator[553]);
@@ -1601,15 +1598,12 @@ public class ClientWorker : IDisposable
                             }
                             else
                             {
-                                int exceptionCount = 0;
                                 for (int j = 0; j < honey.Exceptions.Count; j++)
                                 {
-                                    Console.WriteLine(translator.FormatString(555, [exceptionCount.ToString(CultureInfo.CurrentCulture), honey.Exceptions[j]]));
-                                    exceptionCount++;
+                                    Console.WriteLine(translator.FormatString(555, [j.ToString(CultureInfo.CurrentCulture), honey.Exceptions[j]]));
                                 }
                             }
                         }
-                        count++;
                     }
                 }
             }
@@ -1655,7 +1649,7 @@ public class ClientWorker : IDisposable
         }
         // This is the same command the exclusion edits use. The whole Settings object is sent, not
         // one field.
-        string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? command, out _);
+        string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? data, out _);
         if (response == "ABOUTTORESTART")
         {
             Console.WriteLine(translator[526]);
@@ -1664,7 +1658,7 @@ public class ClientWorker : IDisposable
         }
         if (response == "ERROR")
         {
-            Console.WriteLine(command);
+            Console.WriteLine(data);
         }
         else if (response != "OK")
         {
@@ -1724,7 +1718,7 @@ public class ClientWorker : IDisposable
                     Console.WriteLine(translator[623]);
                 }
             }
-            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? command, out _);
+            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? data, out _);
             if (response == "ABOUTTORESTART")
             {
                 Console.WriteLine(translator[526]);
@@ -1733,7 +1727,7 @@ public class ClientWorker : IDisposable
             }
             if (response == "ERROR")
             {
-                Console.WriteLine(command);
+                Console.WriteLine(data);
             }
             else if (response != "OK")
             {
@@ -1783,7 +1777,7 @@ public class ClientWorker : IDisposable
             } while (!IsYes(input));
             settings.GlobalExceptions.Clear();
 
-            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? command, out _);
+            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? data, out _);
             if (response == "ABOUTTORESTART")
             {
                 Console.WriteLine(translator[526]);
@@ -1792,7 +1786,7 @@ public class ClientWorker : IDisposable
             }
             if (response == "ERROR")
             {
-                Console.WriteLine(command);
+                Console.WriteLine(data);
             }
             else if (response != "OK")
             {
@@ -1811,12 +1805,12 @@ public class ClientWorker : IDisposable
         {
             // New keys continue after the highest existing key. With keys 1, 2 and 5 the next
             // entries get 6, 7 and so on; with no keys, numbering starts at 1.
-            int count = 0;
+            int nextKey = 0;
             if (!settings.GlobalExceptions.IsEmpty)
             {
-                count = settings.GlobalExceptions.Select(x => x.Key).Max();
+                nextKey = settings.GlobalExceptions.Select(x => x.Key).Max();
             }
-            count++;
+            nextKey++;
             Console.WriteLine(translator[618]);
             foreach (KeyValuePair<int, string> item in settings.GlobalExceptions)
             {
@@ -1843,17 +1837,17 @@ public class ClientWorker : IDisposable
                 //Allow IPv4, IPv6 and CIDR ranges
                 if (NetTools.IsIp(input) != IpType.None || NetTools.IsValidRange(input))
                 {
-                    // count always starts above every existing key, so TryAdd never meets a key
+                    // nextKey always starts above every existing key, so TryAdd never meets a key
                     // already in use.
-                    settings.GlobalExceptions.TryAdd(count, input);
-                    count++;
+                    settings.GlobalExceptions.TryAdd(nextKey, input);
+                    nextKey++;
                 }
                 else
                 {
                     Console.WriteLine(translator[619]);
                 }
             }
-            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? command, out _);
+            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "CHANGEGLOBALEXTENSIONS", settings.Serialize(), null, token).ConfigureAwait(false), out string? data, out _);
             if (response == "ABOUTTORESTART")
             {
                 Console.WriteLine(translator[526]);
@@ -1862,7 +1856,7 @@ public class ClientWorker : IDisposable
             }
             if (response == "ERROR")
             {
-                Console.WriteLine(command);
+                Console.WriteLine(data);
             }
             else if (response != "OK")
             {
@@ -1914,7 +1908,7 @@ public class ClientWorker : IDisposable
                 return false;
             }
 
-            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "SET_IPC_PORT", port.ToString(CultureInfo.InvariantCulture), null, token).ConfigureAwait(false), out string? command, out _);
+            string response = NetTools.DecodeProtocol(await SendAndReceiveCommandResponseAsync(stream, "SET_IPC_PORT", port.ToString(CultureInfo.InvariantCulture), null, token).ConfigureAwait(false), out string? data, out _);
             if (response == "ABOUTTORESTART")
             {
                 Console.WriteLine(translator[526]);
@@ -1923,7 +1917,7 @@ public class ClientWorker : IDisposable
             }
             if (response == "ERROR")
             {
-                Console.WriteLine(command);
+                Console.WriteLine(data);
             }
             else if (response != "OK")
             {
@@ -2055,8 +2049,8 @@ public class ClientWorker : IDisposable
         }
         try
         {
-            using FileStream streamReader = new(ElementalTool.FileNameStaticFlags, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-            using StreamReader readText = new(streamReader, Encoding.UTF8);
+            using FileStream fileStream = new(ElementalTool.FileNameStaticFlags, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            using StreamReader readText = new(fileStream, Encoding.UTF8);
             ipcFlags.Deserialize(readText.ReadToEnd());
             readText.Close();
         }
