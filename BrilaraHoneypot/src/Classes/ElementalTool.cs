@@ -275,8 +275,8 @@ public static class ElementalTool
     /// "brilara-honeypot"; on Windows the name is kept as is. Null or empty input is returned
     /// unchanged.
     /// </summary>
-    public static string PathIdiosyncrasy(string m) =>
-        string.IsNullOrEmpty(m)
-        ? m
-        : RunningOS == OsTypes.Windows ? m : m.ToLower(CultureInfo.CurrentCulture).Replace(" ", "-", StringComparison.CurrentCulture);
+    public static string PathIdiosyncrasy(string name) =>
+        string.IsNullOrEmpty(name)
+        ? name
+        : RunningOS == OsTypes.Windows ? name : name.ToLower(CultureInfo.CurrentCulture).Replace(" ", "-", StringComparison.CurrentCulture);
 }
