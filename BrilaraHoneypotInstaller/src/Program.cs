@@ -21,7 +21,7 @@ internal class Program {
     /// The bundled archive is written here as DISTRO.compact in the temp folder, and ExtractFiles
     /// deletes it afterwards.
     /// </summary>
-    private static readonly string distroFile = Path.Combine(Path.GetTempPath(), Path.ChangeExtension("DISTRO", ".compact"));
+    private static readonly string distroFile = Path.Combine(Path.GetTempPath(), "DISTRO.compact");
     /// <summary>
     /// Set by any step that fails without aborting, so Main can report failure through exit code
     /// 100 after all remaining steps have run.
@@ -45,7 +45,7 @@ internal class Program {
             // On Windows the program lives under Program Files. The uninstaller is uninstall.exe
             // in that folder.
             installationDirectory = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Brilara Honeypot");
-            uninstaller = Path.Combine(installationDirectory, Path.ChangeExtension("uninstall", ".exe"));
+            uninstaller = Path.Combine(installationDirectory, "uninstall.exe");
         }
         else {
             // On Linux the files go in their own folder under /usr/local/bin. The uninstaller
@@ -168,7 +168,7 @@ internal class Program {
         try {
             if (isWindows) {
                 ProcessInfo.FileName = "sc.exe";
-                ProcessInfo.Arguments = string.Format(CultureInfo.InvariantCulture, "start {0}", "BrilaraHoneypot");
+                ProcessInfo.Arguments = "start BrilaraHoneypot";
                 ProcessInfo.RedirectStandardOutput = true;
                 ProcessInfo.RedirectStandardError = true;
                 ProcessInfo.UseShellExecute = false;
@@ -176,7 +176,7 @@ internal class Program {
             }
             else {
                 ProcessInfo.FileName = "systemctl";
-                ProcessInfo.Arguments = string.Format(CultureInfo.InvariantCulture, "start {0}", Path.ChangeExtension("brilara-honeypot", ".service"));
+                ProcessInfo.Arguments = "start brilara-honeypot.service";
                 ProcessInfo.RedirectStandardOutput = true;
                 ProcessInfo.RedirectStandardError = true;
                 ProcessInfo.UseShellExecute = false;
@@ -217,7 +217,7 @@ internal class Program {
         try {
             using Process? P = Process.Start(new ProcessStartInfo {
                 FileName = "systemctl",
-                Arguments = string.Format(CultureInfo.InvariantCulture, "enable {0}", Path.ChangeExtension("brilara-honeypot", ".service")),
+                Arguments = "enable brilara-honeypot.service",
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
                 UseShellExecute = false,
@@ -250,7 +250,7 @@ internal class Program {
     /// </summary>
     private static void RegisterServiceLinux() {
         // FileMode.Create overwrites any unit file left from an earlier install.
-        string OutputFile = Path.Combine("/etc/systemd/system/", Path.ChangeExtension("brilara-honeypot", ".service"));
+        string OutputFile = Path.Combine("/etc/systemd/system/", "brilara-honeypot.service");
 
         try {
             using FileStream OutputStream = new FileStream(OutputFile, FileMode.Create, FileAccess.Write, FileShare.Read);
@@ -331,7 +331,7 @@ internal class Program {
         // path. The path is quoted because Program Files contains a space.
         ProcessStartInfo ProcessInfo = new ProcessStartInfo {
             FileName = "sc.exe",
-            Arguments = string.Format(CultureInfo.InvariantCulture, "create {0} start= auto binpath= \"{1}\" displayname= \"{2}\"", "BrilaraHoneypot", Path.Combine(installationDirectory, Path.ChangeExtension("honeypot-daemon", ".exe")), "Brilara Honeypot"),
+            Arguments = string.Format(CultureInfo.InvariantCulture, "create {0} start= auto binpath= \"{1}\" displayname= \"{2}\"", "BrilaraHoneypot", Path.Combine(installationDirectory, "honeypot-daemon.exe"), "Brilara Honeypot"),
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
