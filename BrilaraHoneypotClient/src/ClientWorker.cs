@@ -233,8 +233,8 @@ public class ClientWorker : IDisposable
         {
             // Waits at most 500 ms for the loopback connection. A timeout returns false instead of
             // throwing.
-            bool ret = client.ConnectAsync(new IPEndPoint(IPAddress.Loopback, ipcFlags.PreferredPort)).Wait(500);
-            if (!ret)
+            bool connected = client.ConnectAsync(new IPEndPoint(IPAddress.Loopback, ipcFlags.PreferredPort)).Wait(500);
+            if (!connected)
             {
                 Console.WriteLine(translator.FormatString(502, [ipcFlags.PreferredPort.ToString(CultureInfo.CurrentCulture)]));
                 return;
