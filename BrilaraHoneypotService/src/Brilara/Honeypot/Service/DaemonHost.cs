@@ -10,12 +10,10 @@ namespace Brilara.Honeypot.Service;
 /// </summary>
 public sealed class DaemonHost(HoneypotServer engine) : BackgroundService
 {
-    private HoneypotServer _engine = engine;
-
     public override Task StartAsync(CancellationToken cancellationToken)
     {
         // Runs before the base start, so a throw here fails host startup.
-        _engine.StartServer();
+        engine.StartServer();
         return base.StartAsync(cancellationToken);
     }
 
